@@ -514,8 +514,8 @@ public class ExcavatorDriveTrainWheels : DriveTrainController, ITracksAGX
     {
         _rightGearRange = gearRange;
         _leftGearRange = gearRange;
-        _leftGear.setGearRatio(gearRange);
-        _rightGear.setGearRatio(gearRange);
+        SetGearValueLeft(gearRange);
+        SetGearValueRight(gearRange);
     }
 
     private bool isSteering;
@@ -570,6 +570,7 @@ public class ExcavatorDriveTrainWheels : DriveTrainController, ITracksAGX
     
         isSteering = bothActive && !isCounterRotating && steerMagnitude > 0.01f;
         isTurning = isCounterRotating || isSteering || isOneSideActive;
+        steeringComponent.SelectSteerDirection(NormalizedSidewaysInput, isSteering, bothActive);
 
         if (isSteering)
         {

@@ -1,6 +1,5 @@
 using System;
 using AGXUnity;
-using Unity.Collections;
 using UnityEngine;
 
 [Serializable]

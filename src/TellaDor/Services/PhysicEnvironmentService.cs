@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using AwesomeTechnologies.Shading;
-using AwesomeTechnologies.VegetationSystem;
 using TellaDor.Configuration;
 using Perception;
 using TellaDor.Services.EnvironmentService;

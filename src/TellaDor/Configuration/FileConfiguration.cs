@@ -1,0 +1,35 @@
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace TellaDor.Configuration
+{
+    public interface IConfiguration
+    {
+        string GetValue(string key);
+        T GetSetting<T>();
+    }
+
+    // Values from Resources/Configuration.json; each setting from Resources/Settings/<type name>.json, read once.
+    public class FileConfiguration : IConfiguration
+    {
+        private readonly Dictionary<string, string> _values = Resources.Load<Dictionary<string, string>>("Configuration");
+        private readonly Dictionary<Type, object> _settings = new();
+
+        public string GetValue(string key)
+        {
+            return _values[key];
+        }
+
+        public T GetSetting<T>()
+        {
+            if (!_settings.TryGetValue(typeof(T), out var setting))
+            {
+                setting = Resources.Load<T>("Settings/" + typeof(T).Name);
+                _settings[typeof(T)] = setting;
+            }
+
+            return (T)setting;
+        }
+    }
+}

@@ -1,0 +1,9 @@
+using UnityEngine;
+
+namespace TellaDor.Services.SceneryService
+{
+    public class BasicScenerySetting
+    {
+        public PhysicMaterial[] allowedGrounds;
+    }
+}
