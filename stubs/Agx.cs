@@ -54,6 +54,8 @@ namespace agx
             this.lower = lower;
             this.upper = upper;
         }
+
+        public override string ToString() => $"[{lower}, {upper}]";
     }
 
     public class Motor1D
@@ -164,7 +166,6 @@ namespace agxDriveTrain
         private readonly CombustionEngineParameters _parameters;
         private bool _enable = true;
         private double _throttle;
-        private double _rpm;
 
         public CombustionEngine(CombustionEngineParameters parameters)
         {
@@ -175,7 +176,8 @@ namespace agxDriveTrain
         public bool getEnable() => _enable;
         public void setThrottle(double throttle) => _throttle = throttle;
         public double getThrottle() => _throttle;
-        public double getRPM() => _rpm;
+        // Nothing is simulated: the engine never turns.
+        public double getRPM() => 0;
     }
 
     public class Shaft : Unit
