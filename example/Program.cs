@@ -65,9 +65,19 @@ public class Program
                 _scene.Step(args.Length == 0 ? 1 : int.Parse(args[0]));
                 break;
             case "show" when args.Length == 1:
-                foreach (var row in Inspector.Show(Target(args[0] + ".", out _)))
+                var parts = args[0].Split('.');
+                var targets = _scene.Service(args[0]) is { } service ? new[] { service } : Components(parts, parts.Length == 2);
+                for (var i = 0; i < targets.Length; i++)
                 {
-                    _output.WriteLine(row);
+                    if (targets.Length > 1)
+                    {
+                        _output.WriteLine($"-- {args[0]} #{i + 1}");
+                    }
+
+                    foreach (var row in Inspector.Show(targets[i]))
+                    {
+                        _output.WriteLine(row);
+                    }
                 }
 
                 break;
@@ -88,14 +98,19 @@ public class Program
             return service;
         }
 
-        if (parts.Length != 3)
+        member = parts.Length == 3 ? parts[2] : null;
+        return Components(parts, parts.Length == 3)[0];
+    }
+
+    private static Component[] Components(string[] parts, bool valid)
+    {
+        if (!valid)
         {
-            throw new ArgumentException($"'{path.TrimEnd('.')}' is not object.Component or a service");
+            throw new ArgumentException($"'{string.Join('.', parts)}' is not object.Component or a service");
         }
 
         var gameObject = Scene.Find(parts[0]) ?? throw new ArgumentException($"no object {parts[0]}");
-        member = parts[2];
-        return gameObject.GetComponents<Component>().FirstOrDefault(c => c.GetType().Name == parts[1])
-            ?? throw new ArgumentException($"{parts[0]} has no component {parts[1]}");
+        var components = gameObject.GetComponents<Component>().Where(c => c.GetType().Name == parts[1]).ToArray();
+        return components.Length > 0 ? components : throw new ArgumentException($"{parts[0]} has no component {parts[1]}");
     }
 }
