@@ -56,6 +56,8 @@ public class Scene
         return Find(objectName).GetComponent<T>();
     }
 
+    public IEnumerable<object> Bindings => _services.Values;
+
     public object Service(string className)
     {
         return _services.GetValueOrDefault(className);
@@ -211,6 +213,6 @@ public class Scene
             _services[bound.GetType().Name] = bound;
         }
 
-        Inspector.Inject(service, _services.Values);
+        Inspector.Inject(service, Bindings);
     }
 }
