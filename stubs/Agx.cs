@@ -7,15 +7,15 @@ namespace agx
 {
     public class Vec3
     {
-        public double x;
-        public double y;
-        public double z;
+        private readonly double _x;
+        private readonly double _y;
+        private readonly double _z;
 
         public Vec3(double x, double y, double z)
         {
-            this.x = x;
-            this.y = y;
-            this.z = z;
+            _x = x;
+            _y = y;
+            _z = z;
         }
 
         public static Vec3 Z_AXIS() => new(0, 0, 1);
@@ -23,13 +23,13 @@ namespace agx
 
     public class Quat
     {
-        public Vec3 from;
-        public Vec3 to;
+        private readonly Vec3 _from;
+        private readonly Vec3 _to;
 
         public Quat(Vec3 from, Vec3 to)
         {
-            this.from = from;
-            this.to = to;
+            _from = from;
+            _to = to;
         }
     }
 
@@ -139,8 +139,6 @@ namespace agxPowerLine
         {
             _hinge = hinge;
         }
-
-        public agx.Hinge getHinge() => _hinge;
     }
 
     public class RotationalDimension

@@ -13,11 +13,9 @@ namespace TellaDor
     public static class TransformUtils
     {
         // Adds a child object of that name under parent.
-        public static Transform AddTransformTo(Transform parent, string name)
+        public static void AddTransformTo(Transform parent, string name)
         {
-            var child = new GameObject(name).transform;
-            child.SetParent(parent);
-            return child;
+            new GameObject(name).transform.SetParent(parent);
         }
     }
 }

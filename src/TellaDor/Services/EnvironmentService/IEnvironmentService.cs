@@ -36,14 +36,13 @@ namespace TellaDor.Services.EnvironmentService
 
     public interface IEnvironmentConfiguration
     {
-        IEnumerable<IModifierEnvironment> ModifiersApplied { get; }
+        List<IModifierEnvironment> ModifiersApplied { get; }
         EnvironmentParams.TIntensity CurrentIntensity { get; }
     }
 
     public class EnvironmentConfiguration : IEnvironmentConfiguration
     {
-        public List<IModifierEnvironment> Modifiers { get; } = new();
-        public IEnumerable<IModifierEnvironment> ModifiersApplied => Modifiers;
+        public List<IModifierEnvironment> ModifiersApplied { get; } = new();
         public EnvironmentParams.TIntensity CurrentIntensity { get; set; }
     }
 }

@@ -23,14 +23,14 @@ namespace TellaDor.Services.EnvironmentService
 
         public void EnableModifier(IModifierEnvironment modifier)
         {
-            _configuration.Modifiers.Add(modifier);
+            _configuration.ModifiersApplied.Add(modifier);
             OnModifierEnabled?.Invoke(modifier);
             OnEnvConfiguration?.Invoke(_configuration);
         }
 
         public void DisableModifier(IModifierEnvironment modifier)
         {
-            _configuration.Modifiers.RemoveAll(applied => applied.GetType() == modifier.GetType());
+            _configuration.ModifiersApplied.RemoveAll(applied => applied.GetType() == modifier.GetType());
             OnModifierDisabled?.Invoke(modifier);
             OnEnvConfiguration?.Invoke(_configuration);
         }
