@@ -52,6 +52,7 @@ public static class Inspector
 
     public static object Call(object target, string method, string[] args)
     {
+        FormatException mismatch = null;
         foreach (var candidate in target.GetType().GetMethods().Where(m => m.Name == method && m.GetParameters().Length == args.Length))
         {
             object[] values;
@@ -59,15 +60,16 @@ public static class Inspector
             {
                 values = candidate.GetParameters().Select((p, i) => Convert(args[i], p.ParameterType)).ToArray();
             }
-            catch (FormatException)
+            catch (FormatException e)
             {
+                mismatch = e;
                 continue;
             }
 
             return candidate.Invoke(target, values);
         }
 
-        throw new ArgumentException($"no method {method} taking {args.Length} argument(s) of those kinds");
+        throw (Exception)mismatch ?? new ArgumentException($"{target.GetType().Name} has no method {method} taking {args.Length} argument(s)");
     }
 
     public static IEnumerable<string> Show(object target)

@@ -82,7 +82,7 @@ public class Program
 
                 break;
             default:
-                _output.WriteLine("commands: set TARGET.member VALUE | call TARGET.Method [ARGS...] | step [N] | show TARGET | quit");
+                _output.WriteLine($"error: '{command}' with {args.Length} argument(s) is no command; they are: set TARGET.member VALUE | call TARGET.Method [ARGS...] | step [N] | show TARGET | quit");
                 break;
         }
     }
