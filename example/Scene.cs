@@ -16,7 +16,7 @@ using VehicleFactory;
 // The host's part: builds the exercise's scene in code, as Unity loads it, and runs the player loop.
 public class Scene
 {
-    public const float FrameTime = 0.02f;
+    private const float FrameTime = 0.02f;
 
     private readonly Dictionary<string, object> _services = new();
     private readonly Orchestrator _orchestrator = new();
