@@ -84,7 +84,6 @@ namespace VehicleDynamics
 
         public virtual void SetThrottle(float throttle)
         {
-            _combustionEngine.setThrottle(throttle);
         }
 
         public virtual void SetClutch(float clutch)
