@@ -113,9 +113,9 @@ public class Scene
         root.AddComponent<ExcavatorController>();
 
         var body = Add("excavatorBody", root.transform).AddComponent<AGXUnity.RigidBody>();
-        body.MassProperties.CenterOfMassOffset.UserValue = new Vector3(0f, 1f, 0.2f);
+        body.MassProperties.CenterOfMassOffset.DefaultValue = new Vector3(0f, 1f, 0.2f);
         var chassis = Add("excavatorChassis", root.transform).AddComponent<AGXUnity.RigidBody>();
-        chassis.MassProperties.CenterOfMassOffset.UserValue = new Vector3(0f, 0.5f, 0f);
+        chassis.MassProperties.CenterOfMassOffset.DefaultValue = new Vector3(0f, 0.5f, 0f);
 
         Inspector.Set(driveTrain, "leftWheels", Wheels("excavatorLeftWheel", 9, root));
         Inspector.Set(driveTrain, "rightWheels", Wheels("excavatorRightWheel", 9, root));

@@ -36,11 +36,11 @@ public class CenterOfMassControllerComponent : BaseVehicleComponent
     
     public override void Init()
     {
+        defaultBodyCenterOfMass = _body.MassProperties.CenterOfMassOffset.Value;
+        defaultChassisCenterOfMass = _chassis.MassProperties.CenterOfMassOffset.Value;
+
         _body.MassProperties.CenterOfMassOffset.UseDefault = false;
         _chassis.MassProperties.CenterOfMassOffset.UseDefault = false;
-
-        defaultBodyCenterOfMass = _body.MassProperties.CenterOfMassOffset.UserValue;
-        defaultChassisCenterOfMass = _chassis.MassProperties.CenterOfMassOffset.UserValue;
 
         currentBodyZ = defaultBodyCenterOfMass.z;
         currentChassisZ = defaultChassisCenterOfMass.z;

@@ -253,6 +253,12 @@ public class ExcavatorDriveTrainWheels : DriveTrainController, ITracksAGX
     {
         _combustionEngine.disconnect(engineTorqueConverterShaft);
         engineTorqueConverterShaft.disconnectAll();
+        torqueConverterGearShaft.disconnectAll();
+        centralGearDifferentialShaft.disconnectAll();
+        differentialRightClutch.disconnectAll();
+        differentialLeftClutch.disconnectAll();
+        leftClutchLeftDifferential.disconnectAll();
+        rightClutchRightDifferential.disconnectAll();
 
         engineTorqueConverterShaft = null;
         torqueConverterGearShaft = null;

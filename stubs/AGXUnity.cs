@@ -25,10 +25,13 @@ namespace AGXUnity
         public bool Enable { get; set; } = true;
     }
 
+    // DefaultValue is what AGX computes for the body; the host sets it, as nothing is computed here.
     public class DefaultAndUserValue<T>
     {
         public bool UseDefault { get; set; } = true;
+        public T DefaultValue { get; set; }
         public T UserValue { get; set; }
+        public T Value => UseDefault ? DefaultValue : UserValue;
     }
 
     public class MassProperties

@@ -69,6 +69,8 @@ public class ExcavatorTests
         Assert.True(engine.getEnable());
         Assert.True(powerLine.contains(engine));
         Assert.True(Linked(engine, Field<TorqueConverter>("_torqueConverter")));
+        Assert.Equal(2, Field<TorqueConverter>("_torqueConverter").getConnections().Length);
+        Assert.Equal(10, Field<Differential>("_leftDifferential").getConnections().Length);
     }
 
     [Fact]

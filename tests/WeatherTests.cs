@@ -5,6 +5,7 @@ using TellaDor.Services.EnvironmentService;
 using TellaDor.Services.SceneryService;
 using UnityEngine;
 using VehicleDynamics;
+using VehicleFactory;
 using Xunit;
 
 public class WeatherTests
@@ -90,7 +91,7 @@ public class WeatherTests
     [InlineData("SnowModifier", EnvironmentParams.TIntensity.MODERATE, 0f, WeatherGroundMaterialData.Weather.Icy, 2 / 3f)]
     [InlineData("HailModifier", EnvironmentParams.TIntensity.LOW, 0f, WeatherGroundMaterialData.Weather.Wet, 1 / 3f)]
     [InlineData("AquaplaningModifier", EnvironmentParams.TIntensity.LOW, 25f, WeatherGroundMaterialData.Weather.Aquaplaning, 1f)]
-    [InlineData("AquaplaningModifier", EnvironmentParams.TIntensity.LOW, 20f, WeatherGroundMaterialData.Weather.Dry, 0f)]
+    [InlineData("AquaplaningModifier", EnvironmentParams.TIntensity.LOW, 20f, WeatherGroundMaterialData.Weather.Wet, 1 / 3f)]
     [InlineData(null, EnvironmentParams.TIntensity.HIGH, 0f, WeatherGroundMaterialData.Weather.Dry, 1f)]
     public void WeatherRules(string modifier, EnvironmentParams.TIntensity intensity, float speed, WeatherGroundMaterialData.Weather weather, float weatherIntensity)
     {
@@ -166,6 +167,10 @@ public class WeatherTests
     {
         _scene.End();
         Assert.False(_service.IsServiceReady);
+        _scene.Service<VehicleService>().SetMainVehicle(Scene.Get<Vehicle>("pickup"));
+        Assert.Single(Scene.Find("environment").GetComponents<PhysicAdherenceManager>());
+        Ceiling(true);
+        Assert.Equal((WeatherGroundMaterialData.Weather.Dry, 0f), GroundWeather());
 
         _weather.EnableModifier(new RainyModifier());
         _weather.SetIntensity(EnvironmentParams.TIntensity.HIGH);

@@ -427,10 +427,10 @@ namespace TellaDor.Services
                     }
 
                 }
-                else if (environmentService.EnvironmentConfig.ModifiersApplied.Any(modifier => modifier is AquaplaningModifier))
+                else if (environmentService.EnvironmentConfig.ModifiersApplied.Any(modifier => modifier is AquaplaningModifier)
+                         && vehicleService.MainVehicle.Dynamics.VehicleRigidbody.SpeedInKilometersPerHour() > 75)
                 {
-                    if (vehicleService.MainVehicle.Dynamics.VehicleRigidbody.SpeedInKilometersPerHour() > 75)
-                        ChangeEnvironment(WeatherGroundMaterialData.Weather.Aquaplaning, 1);
+                    ChangeEnvironment(WeatherGroundMaterialData.Weather.Aquaplaning, 1);
                 }
                 else if (environmentService.EnvironmentConfig.ModifiersApplied.Any(modifier => modifier is AquaplaningModifier or HailModifier or RainyModifier))
                 {
@@ -487,6 +487,7 @@ namespace TellaDor.Services
                 environmentService.OnModifierEnabled -= OnEnvironmentModifierApplied;
                 environmentService.OnModifierDisabled -= OnEnvironmentModifierRemoved;
                 environmentService.OnEnvConfiguration -= OnEnvConfiguration;
+                _vehiclePerception.OnCeilingChanged -= OnCeilingChanged;
                 this.asphaltColliders = null;
                 if (envComponents.DeformableSurfaceEnvironment != null)
                 {
@@ -536,6 +537,7 @@ namespace TellaDor.Services
         {
             if (transfer != null)
                 transfer.OnChains -= OnChains;
+            vehicleService.OnServiceReady -= OnVehicleReady;
             this.physicWindManager.Dispose();
             this.environmentManager.Dispose();
             allColliders = null;
