@@ -6,7 +6,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 
 namespace UnityEngine
 {
@@ -238,19 +237,32 @@ namespace UnityEngine
         }
     }
 
-    // Reads Resources/<path>.json from the program's folder; null when there is none, as Unity gives.
+    public class TextAsset : Object
+    {
+        public TextAsset(string text)
+        {
+            this.text = text;
+        }
+
+        public string text { get; }
+    }
+
+    // Reads Resources/<path>.json from the program's folder: a TextAsset holds its text, any other asset
+    // takes its fields from it; null when there is none, as Unity gives.
     public static class Resources
     {
-        private static readonly JsonSerializerOptions Options = new()
-        {
-            IncludeFields = true,
-            Converters = { new JsonStringEnumConverter() }
-        };
+        private static readonly JsonSerializerOptions Options = new() { IncludeFields = true };
 
-        public static T Load<T>(string path)
+        public static T Load<T>(string path) where T : Object
         {
             var file = Path.Combine(AppContext.BaseDirectory, "Resources", path + ".json");
-            return File.Exists(file) ? JsonSerializer.Deserialize<T>(File.ReadAllText(file), Options) : default;
+            if (!File.Exists(file))
+            {
+                return null;
+            }
+
+            var json = File.ReadAllText(file);
+            return typeof(T) == typeof(TextAsset) ? new TextAsset(json) as T : JsonSerializer.Deserialize<T>(json, Options);
         }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Newtonsoft.Json;
 using TellaDor.Services.EnvironmentService;
 using UnityEngine;
 
@@ -57,7 +58,7 @@ namespace VehicleDynamics
 
         public void InitializationManager()
         {
-            GroundMaterials = Resources.Load<ExtendedGroundMaterial[]>(groundMaterialsFile);
+            GroundMaterials = JsonConvert.DeserializeObject<ExtendedGroundMaterial[]>(Resources.Load<TextAsset>(groundMaterialsFile).text);
             foreach (var material in GroundMaterials)
             {
                 material.physicMaterial = new PhysicMaterial(material.name);

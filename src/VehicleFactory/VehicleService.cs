@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Newtonsoft.Json;
 using Perception;
 using TellaDor.Services;
 using UnityEngine;
@@ -49,7 +50,7 @@ namespace VehicleFactory
     // Reads the vehicle's configuration file, Resources/VehicleConfiguration.json.
     public class VehicleConfigurationParserService : IVehicleConfigurationParserService
     {
-        private readonly Dictionary<string, string> _values = Resources.Load<Dictionary<string, string>>("VehicleConfiguration");
+        private readonly Dictionary<string, string> _values = JsonConvert.DeserializeObject<Dictionary<string, string>>(Resources.Load<TextAsset>("VehicleConfiguration").text);
 
         public string WindSpace => _values["WindSpace"];
         public string WindDirection => _values["WindDirection"];

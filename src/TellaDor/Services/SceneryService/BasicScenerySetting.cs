@@ -2,7 +2,7 @@ using UnityEngine;
 
 namespace TellaDor.Services.SceneryService
 {
-    public class BasicScenerySetting
+    public class BasicScenerySetting : ScriptableObject
     {
         public PhysicMaterial[] allowedGrounds;
     }
