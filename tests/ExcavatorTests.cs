@@ -34,7 +34,7 @@ public class ExcavatorTests
     private float LockPosition(string joint) => Scene.Find(joint).GetComponents<LockController>()[1].Position;
 
     [Fact]
-    public void E1_StartBuildsTheDriveLineWithTheParkingBrakeOn()
+    public void StartBuildsTheDriveLineWithTheParkingBrakeOn()
     {
         var engine = Field<CombustionEngine>("_combustionEngine");
         var converter = Field<TorqueConverter>("_torqueConverter");
@@ -55,7 +55,7 @@ public class ExcavatorTests
     }
 
     [Fact]
-    public void E2_StoppingTheEngineTakesItOutOfTheDriveLineAndStartingPutsItBack()
+    public void StoppingTheEngineTakesItOutOfTheDriveLineAndStartingPutsItBack()
     {
         var engine = Field<CombustionEngine>("_combustionEngine");
         var powerLine = Field<PowerLine>("_powerLine");
@@ -74,7 +74,7 @@ public class ExcavatorTests
     }
 
     [Fact]
-    public void E3_LeversDriveTheTracksWhileTheEngineRuns()
+    public void LeversDriveTheTracksWhileTheEngineRuns()
     {
         _driveTrain.StartEngine(true);
         _scene.Step(10);
@@ -116,7 +116,7 @@ public class ExcavatorTests
     }
 
     [Fact]
-    public void E4_TheDialSetsTheEngineSpeedWithinTheTurtleOrRabbitRange()
+    public void TheDialSetsTheEngineSpeedWithinTheTurtleOrRabbitRange()
     {
         var gearBox = Scene.Get<ExcavatorGearBox>("excavator");
         gearBox.gearWheelValue = 0.5f;
@@ -136,14 +136,14 @@ public class ExcavatorTests
     }
 
     [Fact]
-    public void E5_SpeedIsReadFromTheBody()
+    public void SpeedIsReadFromTheBody()
     {
         Scene.Get<AGXUnity.RigidBody>("excavatorBody").LinearVelocity = new Vector3(3, 4, 0);
         Assert.Equal(18f, _driveTrain.GetCurrentSpeed());
     }
 
     [Fact]
-    public void E6_BrakeActsOnEveryWheel()
+    public void BrakeActsOnEveryWheel()
     {
         _driveTrain.SetBrake(0.5f);
         AssertBraked(Brakes("left"), 525000);
@@ -151,7 +151,7 @@ public class ExcavatorTests
     }
 
     [Fact]
-    public void E7_TracksAnimateWithTheLevers()
+    public void TracksAnimateWithTheLevers()
     {
         _driveTrain.StartEngine(true);
         Scene.Get<ExcavatorGearBox>("excavator").gearWheelValue = 1f;
@@ -165,7 +165,7 @@ public class ExcavatorTests
     }
 
     [Fact]
-    public void E8_WheelsSteerWithTheLevers()
+    public void WheelsSteerWithTheLevers()
     {
         _driveTrain.StartEngine(true);
         _driveTrain.SetTracksDirectionAndClutch(0.5f, -0.5f);
@@ -179,7 +179,7 @@ public class ExcavatorTests
     }
 
     [Fact]
-    public void E9_ClutchesAndGearRatioAreSetByHand()
+    public void ClutchesAndGearRatioAreSetByHand()
     {
         _driveTrain.SetLeftClutch(true);
         _driveTrain.SetRightClutch(false);
@@ -192,7 +192,7 @@ public class ExcavatorTests
     }
 
     [Fact]
-    public void E10_CentreOfMassMovesWhileTurningAndBack()
+    public void CentreOfMassMovesWhileTurningAndBack()
     {
         var body = Scene.Get<AGXUnity.RigidBody>("excavatorBody").MassProperties.CenterOfMassOffset;
         _driveTrain.StartEngine(true);

@@ -31,7 +31,7 @@ public class GraderTests
     }
 
     [Fact]
-    public void G1_StartBuildsTheDriveLineWithTheEngineOff()
+    public void StartBuildsTheDriveLineWithTheEngineOff()
     {
         var engine = Field<CombustionEngine>("_combustionEngine");
         Assert.False(engine.getEnable());
@@ -48,7 +48,7 @@ public class GraderTests
     }
 
     [Fact]
-    public void G2_EngineStartsAndItsSpeedFollowsThePedal()
+    public void EngineStartsAndItsSpeedFollowsThePedal()
     {
         _driveTrain.StartEngine(true);
         Scene.Get<XEThrottle>("grader").NormalizedThrottle = 0.5f;
@@ -63,7 +63,7 @@ public class GraderTests
     }
 
     [Fact]
-    public void G3_EachFrameTheControlsReachTheDriveLine()
+    public void EachFrameTheControlsReachTheDriveLine()
     {
         _driveTrain.StartEngine(true);
         Scene.Get<XEThrottle>("grader").NormalizedThrottle = 0.7f;
@@ -85,7 +85,7 @@ public class GraderTests
     }
 
     [Fact]
-    public void G4_BrakePedalHoldsTheRearWheels()
+    public void BrakePedalHoldsTheRearWheels()
     {
         _brakes.NormalizedBrake = 0.4f;
         _scene.Step(1);

@@ -34,7 +34,7 @@ public class WeatherTests
     }
 
     [Fact]
-    public void W1_InitializingSwapsTheSceneMaterialsForTheManagersAndRefusesASecondService()
+    public void InitializingSwapsTheSceneMaterialsForTheManagersAndRefusesASecondService()
     {
         Assert.True(_service.IsServiceReady);
         Assert.Same(_grounds.GetExtendedGroundMaterial("Asphalt").physicMaterial, ColliderMaterial("asphaltRoad"));
@@ -52,7 +52,7 @@ public class WeatherTests
     }
 
     [Fact]
-    public void W2_WindFollowsTheConfigurationAndTurnsWithTheVehicle()
+    public void WindFollowsTheConfigurationAndTurnsWithTheVehicle()
     {
         var drag = _service.DragForceManager;
         Assert.Equal(Space.World, drag.space);
@@ -78,7 +78,7 @@ public class WeatherTests
     }
 
     [Fact]
-    public void W3_RainWetsTheGround()
+    public void RainWetsTheGround()
     {
         _weather.EnableModifier(new RainyModifier());
         _weather.SetIntensity(EnvironmentParams.TIntensity.HIGH);
@@ -120,7 +120,7 @@ public class WeatherTests
     }
 
     [Fact]
-    public void W4_DegradedAsphaltAndIcyAdherenceComeAndGo()
+    public void DegradedAsphaltAndIcyAdherenceComeAndGo()
     {
         _weather.EnableModifier(new DegradedAsphaltModifier());
         Assert.Equal("DegradedAsphalt", ColliderMaterial("asphaltRoad").name);
@@ -134,7 +134,7 @@ public class WeatherTests
     }
 
     [Fact]
-    public void W5_SnowOnTheSurfaceReachesTheGround()
+    public void SnowOnTheSurfaceReachesTheGround()
     {
         Scene.Get<DeformableSurfaceEnvironment>("environment").ThicknessSnowDefault = ThicknessSnowMode.High;
         Assert.Equal(0.8f * 0.55f, Friction("Asphalt"), 3);
@@ -142,7 +142,7 @@ public class WeatherTests
     }
 
     [Fact]
-    public void W6_ChainsChangeTheGrip()
+    public void ChainsChangeTheGrip()
     {
         Scene.Get<Transfer>("pickup").SetChains(true);
         Assert.Equal(1f, Friction("Asphalt"), 3);
@@ -151,7 +151,7 @@ public class WeatherTests
     }
 
     [Fact]
-    public void W7_TyrePressureRevertsTheOldSettingAndAppliesTheNew()
+    public void TyrePressureRevertsTheOldSettingAndAppliesTheNew()
     {
         _service.UpdatePhysicMaterialWithPressureTire("Sand");
         Assert.Equal(0.8f, Friction("Sand"), 3);
@@ -163,7 +163,7 @@ public class WeatherTests
     }
 
     [Fact]
-    public void W8_EndingTheExerciseStopsTheService()
+    public void EndingTheExerciseStopsTheService()
     {
         _scene.End();
         Assert.False(_service.IsServiceReady);
