@@ -394,12 +394,12 @@ public class ExcavatorDriveTrainWheels : DriveTrainController, ITracksAGX
     /// <param name="value">Nivel de frenado</param>
     private void SetTrackBrake(agx.Hinge[] brakeHinges, float value)
     {
-        float trackFrenetic = value * 1.05e6f;
+        float trackBrakeForce = value * 1.05e6f;
         foreach (agx.Hinge brakeHinge in brakeHinges)
         {
             brakeHinge.getMotor1D().setEnable(value > 0f);
             brakeHinge.getMotor1D().setSpeed(0);
-            brakeHinge.getMotor1D().setForceRange(new RangeReal(-trackFrenetic, trackFrenetic));
+            brakeHinge.getMotor1D().setForceRange(new RangeReal(-trackBrakeForce, trackBrakeForce));
         }
     }
     
@@ -593,9 +593,8 @@ public class ExcavatorDriveTrainWheels : DriveTrainController, ITracksAGX
         else if(isCounterRotating)
         {
             float rotationMagnitude = Mathf.Abs(leftInput - rightInput) * 0.5f;
-            float idealMagnitude = Mathf.Lerp(counterRotationTurnGearRangeMin, counterRotationTurnGearRangeMax, rotationMagnitude); 
+            float magnitude = Mathf.Lerp(counterRotationTurnGearRangeMin, counterRotationTurnGearRangeMax, rotationMagnitude); 
 
-            float magnitude = idealMagnitude;
             float negativeMagnitude = -magnitude; 
 
             if (isPureRotationRight)
