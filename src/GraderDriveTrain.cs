@@ -197,18 +197,18 @@ public class GraderDriveTrain : DriveTrainController, IClutch
         _combustionEngine.setEnable(false);
 
         var shaftBeforeClutch = new agxDriveTrain.Shaft();
-        var shaftAfterBeforeClutch = new agxDriveTrain.Shaft();
         var shaftAfterClutch = new agxDriveTrain.Shaft();
+        var shaftAfterGearBox = new agxDriveTrain.Shaft();
         var differential = new Differential();
         differential.setLock(true);
 
         //Engine - 1st shaft - Clutch - 2nd shaft - GearBox - 3rd shaft - Differential
         _combustionEngine.connect(shaftBeforeClutch);
         shaftBeforeClutch.connect(gearBox.clutch);
-        gearBox.clutch.connect(shaftAfterBeforeClutch);
-        shaftAfterBeforeClutch.connect(gearBox.gear);
-        gearBox.gear.connect(shaftAfterClutch);
-        shaftAfterClutch.connect(differential);
+        gearBox.clutch.connect(shaftAfterClutch);
+        shaftAfterClutch.connect(gearBox.gear);
+        gearBox.gear.connect(shaftAfterGearBox);
+        shaftAfterGearBox.connect(differential);
 
         var backLeftActuator = new RotationalActuator(_backLeftHinge1);
         var backRightActuator = new RotationalActuator(_backRightHinge1);
