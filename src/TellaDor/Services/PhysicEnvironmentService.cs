@@ -522,7 +522,6 @@ namespace TellaDor.Services
         #region Notifications
         private void NotifyErrorGroundManagerNotFound()
         {
-            var serviceName = typeof(IPhysicEnvironmentService);
             var errorMessage = "Ground Manager not found. All grounds will have the default behaviour";
             Debug.LogError(errorMessage);
             IsServiceReady = false;
